@@ -149,7 +149,8 @@ namespace CallasSoftware.PDFEngine
                     File.WriteAllText(path, text);
                     return CError.PTB_EError.PTB_OK;
                 }
-                var related = new MultipartRelated { Root = new TextPart("html") { Text = text } };
+                // MIME needs CRLF between its parts; the report itself, base64 encoded, keeps Unix line endings.
+                var related = new MultipartRelated { Root = new TextPart("html") { Text = text, ContentTransferEncoding = ContentEncoding.Base64 } };
                 for (int i = 0; i < r.Pages.Count; i++)
                     related.Add(new MimePart("image", "svg+xml")
                     {
@@ -158,7 +159,7 @@ namespace CallasSoftware.PDFEngine
                         ContentTransferEncoding = ContentEncoding.Base64
                     });
                 var options = FormatOptions.Default.Clone();
-                options.NewLineFormat = NewLineFormat.Unix;
+                options.NewLineFormat = NewLineFormat.Dos;
                 new MimeMessage { Subject = r.Level + " report", Body = related }.WriteTo(options, path);
                 return CError.PTB_EError.PTB_OK;
             }
