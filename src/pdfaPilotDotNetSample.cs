@@ -51,7 +51,7 @@ namespace CallasSoftware.Sample
                     Console.WriteLine("args[{0}] = {1}", i, args[i]);
                 
                 // Library initialisation must succeed before any other pdfEngine call.
-                // require_noErr throws, and the catch below then leaves retVal at 0.
+                // require_noErr throws, and the catch below then sets retVal to 100.
                 CError.PTB_EError err = CLib.PTB_LibInit(args[0], null, null);
                 require_noErr(err);
                 retVal = samples(args);
@@ -59,10 +59,11 @@ namespace CallasSoftware.Sample
             catch(Exception e)
             {
                 Console.WriteLine("Exception catched: " + e.Message);
+                retVal = 100;
             }
             
             // Runs after both success and an exception, so the library is released before exit.
-            // Environment.Exit passes 0 or 100 back from samples.
+            // Environment.Exit passes 0 or 100 back from samples, or 100 after an exception.
             CLib.PTB_LibRelease();
             Environment.Exit(retVal);
         }

@@ -74,7 +74,7 @@ namespace CallasSoftware.Sample.Tests
         public void StartShowsVersionAndRefusesTheKeycode()
         {
             var (code, output) = Start("ABC", "some.pdf");
-            Assert.Equal(0, code);
+            Assert.Equal(100, code);
             Assert.Matches(@"SDK \d+\.\d+\.\d+", output);
             Assert.Contains("Exception catched: PTB_EError: 0x00001007 ( The keycode is refused", output);
             Assert.Contains("USAGE:", Start("ABC").Output);
