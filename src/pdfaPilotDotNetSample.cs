@@ -187,7 +187,7 @@ namespace CallasSoftware.Sample
                 // userData is the GCHandle allocated in doProcessFile, which wraps the -o path.
                 // The Target cast assumes whoever passed the pointer put a string in it.
                 GCHandle handle = (GCHandle)userData;
-                Console.WriteLine("Saving PDF file: " + (String)handle.Target);
+                Console.WriteLine("Saving PDF file: " + handle.Target);
                 return (String)handle.Target;
             }
             else if (CStrings.PTB_IsValidStringID(idCurrentPath))
@@ -352,7 +352,7 @@ namespace CallasSoftware.Sample
         private static void require_noErr(CError.PTB_EError err)
         {
             if (err != CError.PTB_EError.PTB_OK) {
-                String strError = "PTB_EError: 0x" + ((CError.PTB_EError)err).ToString("X");
+                String strError = "PTB_EError: 0x" + err.ToString("X");
                 String strErrorText = getErrorString(err);
                 if (!string.IsNullOrEmpty(strErrorText)) {
                     strError += " ( " + strErrorText + ")";
@@ -368,7 +368,7 @@ namespace CallasSoftware.Sample
         private static void require_noErr_log(CError.PTB_EError err)
         {
             if (err != CError.PTB_EError.PTB_OK) {
-                String strError = "PTB_EError: 0x" + ((CError.PTB_EError)err).ToString("X");
+                String strError = "PTB_EError: 0x" + err.ToString("X");
                 String strErrorText = getErrorString(err);
                 if (!string.IsNullOrEmpty(strErrorText)) {
                     strError += " (" + strErrorText + ")";
