@@ -78,8 +78,7 @@ namespace CallasSoftware.Sample
             // Overrides only the dynamic parameter named "test". Every other parameter keeps its
             // value.
             if (getString(idVarName) == "test") {
-                String newVarValueString = "100";
-                CPreflight.PTB_PRCSetDynParamValueString(idParam, newVarValueString);
+                CPreflight.PTB_PRCSetDynParamValueString(idParam, "100");
             }
         }
         // This function does not modify any dynamic parameters, it just uses them
